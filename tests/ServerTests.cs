@@ -67,14 +67,14 @@ public class ServerTests
                 + "<Limits><Limit type=\"Activation\" hardwareId=\"HW-STORED\"/></Limits></License>");
             return new[]
             {
-                Refusal(() => license.Activate("SN-GIVEN")),
-                Refusal(() => license.Activate()),
-                Refusal(() => license.Deactivate()),
-                Refusal(() => license.IsGenuine()),
+                MessageOf(() => license.Activate("SN-GIVEN")),
+                MessageOf(() => license.Activate()),
+                MessageOf(() => license.Deactivate()),
+                MessageOf(() => license.IsGenuine()),
             };
         }
 
-        static string Refusal(Func<object> call)
+        static string MessageOf(Func<object> call)
         {
             try
             {
