@@ -27,7 +27,7 @@ namespace TeltaTia.BusinessSolutions.LicenseManager.Protector
         /// Created once in the constructor and shared by every request, so the URL and proxy cannot
         /// change afterwards.
         /// </summary>
-        LicenseServer _licenseSpotServer = null;
+        LicenseServer _licenseServer = null;
 
         /// <summary>
         /// Constructs an object
@@ -68,7 +68,7 @@ namespace TeltaTia.BusinessSolutions.LicenseManager.Protector
             else
                 _url = "https://app.licensespot.com/Api/api.ashx";
 
-            _licenseSpotServer = new LicenseServer(_url, proxy);
+            _licenseServer = new LicenseServer(_url, proxy);
             // Stored as given and appended to every query unencoded; the (url, proxy) constructor
             // leaves it empty.
             _apiKey = apiKey;
@@ -267,7 +267,7 @@ namespace TeltaTia.BusinessSolutions.LicenseManager.Protector
             // read as query separators.
             data.Append("&data=" + HttpUtility.UrlEncode(builder.ToString()));
             data.Append("&apikey=" + _apiKey);
-            return _licenseSpotServer.SendApiRequest(data.ToString());
+            return _licenseServer.SendApiRequest(data.ToString());
         }
     }
 
